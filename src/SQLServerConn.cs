@@ -93,9 +93,8 @@ public class SQLServerConn
 	public string ConnectionString(string? DatabaseName = default)
 	{
 		StringBuilder sb = new();
-		// ServerPort is never used here, so the string always reaches the server on the default
-		// port; the "TCP:" prefix forces the TCP protocol.
-		sb.Append($"Server = TCP:{SQLServerName};");
+		// The "TCP:" prefix forces the TCP protocol.
+		sb.Append($"Server = TCP:{SQLServerName},{ServerPort};");
 
 		// A null name leaves out the Database keyword, so the server's default database for the
 		// login is used.
