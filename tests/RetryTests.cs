@@ -1,0 +1,27 @@
+using Microsoft.Data.SqlClient;
+using Xunit;
+
+namespace TelteFen.Tools.Tests;
+
+public class RetryTests
+{
+    [Fact]
+    public async Task rSQLExecute_RetriesALockedTable()
+    {
+        string conn = StandIn.WithItems("retrylock");
+        Task released = StandIn.LockForASecond(conn, "dbo.[Items]");
+        SQLData.rSQLExecute(conn, "INSERT INTO dbo.[Items] VALUES (3, 'c')");
+        await released;
+        Assert.Equal(4, SQLData.ExecuteScaler_Int(conn, "SELECT COUNT(*) FROM dbo.[Items]"));
+    }
+
+    [Fact]
+    public async Task rExecuteScaler_Int_DoesNotRetryAMissingTable()
+    {
+        string conn = StandIn.ConnString("retrymissing");
+        Task created = Task.Delay(300).ContinueWith(_ => SQLData.SQLExecute(conn, "CREATE TABLE Later (Id INT)"));
+        var e = Assert.Throws<SqlException>(() => SQLData.rExecuteScaler_Int(conn, "SELECT COUNT(*) FROM Later"));
+        Assert.Equal(208, e.Number);
+        await created;
+    }
+}
