@@ -184,7 +184,7 @@ namespace TelteFen.Tools
         {
             int? retVal = null;
 
-            await rPipeline.Execute(async () =>
+            await rPipeline.ExecuteAsync(async cancellationToken =>
             {
                 using (SqlConnection SQLConn = new SqlConnection(connString))
                 {
@@ -212,13 +212,13 @@ namespace TelteFen.Tools
         }
 
         /// <summary>
-        /// Delegates to the overload above with fixed arguments.
+        /// Delegates to the two-argument overload above.
         /// </summary>
         internal async static Task<int> rExecuteScalerAsync_Int(string connString, string Query, int commandTimeout = 120, int retries = 3, int delay_ms = 750)
         {
-            return await rPipeline.Execute(async () =>
+            return await rPipeline.ExecuteAsync(async cancellationToken =>
             {
-                return await rExecuteScalerAsync_Int(connString, Query, commandTimeout, 3, 750);
+                return (int)await rExecuteScalerAsync_Int(connString, Query);
             });
         }
 
@@ -323,8 +323,8 @@ namespace TelteFen.Tools
 
         internal async static Task<string> rExecuteScalerAsync_String(string connString, string Query, int commandTimeout = 120, int retries = 3, int delay_ms = 750)
         {
-            return await rPipeline.Execute(
-                   async () => await ExecuteScalerAsync_String(connString, Query, commandTimeout)
+            return await rPipeline.ExecuteAsync(
+                   async cancellationToken => await ExecuteScalerAsync_String(connString, Query, commandTimeout)
                );
         }
 
@@ -444,7 +444,7 @@ namespace TelteFen.Tools
         {
             DataTable dt = new DataTable();
 
-            await rPipeline.Execute(async () =>
+            await rPipeline.ExecuteAsync(async cancellationToken =>
             {
                 using (SqlConnection SQLConn = new SqlConnection(connString))
                 {
@@ -531,20 +531,20 @@ namespace TelteFen.Tools
             return GetSQLReader(connString, Query.ToString(), commandTimeout);
         }
         /// <summary>
-        /// The connection is disposed when the using block ends, right after the reader is created.
+        /// The connection stays open for the reader; closing the reader closes it.
         /// </summary>
         internal static SqlDataReader GetSQLReader(string connString, string Query, int commandTimeout = 120)
         {
             
             SqlDataReader sqldr;
-            using (SqlConnection SQLConn = new SqlConnection(connString))
+            SqlConnection SQLConn = new SqlConnection(connString);
             {
                 SQLConn.Open();
                 sqldr = new SqlCommand(Query, SQLConn)
                 {
                     CommandType = CommandType.Text,
                     CommandTimeout = commandTimeout
-                }.ExecuteReader();
+                }.ExecuteReader(CommandBehavior.CloseConnection);
             }
             return sqldr;
              
@@ -560,18 +560,18 @@ namespace TelteFen.Tools
         }
 
         /// <summary>
-        /// The connection is disposed when the method returns, right after the reader is created.
+        /// The connection stays open for the reader; closing the reader closes it.
         /// </summary>
         internal async static Task<SqlDataReader> GetSQLReaderAsync(string connString, string Query, int commandTimeout = 120)
         {
-            using (SqlConnection SQLConn = new SqlConnection(connString))
+            SqlConnection SQLConn = new SqlConnection(connString);
             {
                 await SQLConn.OpenAsync();
                 return await new SqlCommand(Query, SQLConn)
                 {
                     CommandType = CommandType.Text,
                     CommandTimeout = commandTimeout
-                }.ExecuteReaderAsync();
+                }.ExecuteReaderAsync(CommandBehavior.CloseConnection);
             }
         }
         [SupportedOSPlatform("windows")]
@@ -843,7 +843,7 @@ namespace TelteFen.Tools
         }
 
         /// <summary>
-        /// This overload calls the non-retrying BulkInsertDataTable under the token's identity.
+        /// This overload calls the retrying rBulkInsertDataTable under the token's identity.
         /// </summary>
         [SupportedOSPlatform("windows")]
         internal static void rBulkInsertDataTable(DataTable dt, string TableName
@@ -853,7 +853,7 @@ namespace TelteFen.Tools
         {
             WindowsIdentity.RunImpersonated(
                             sfToken
-                            , () => BulkInsertDataTable(dt, TableName, PreQuery, connString, PostQuery, dicColumnMappings, timeOut)
+                            , () => rBulkInsertDataTable(dt, TableName, PreQuery, connString, PostQuery, dicColumnMappings, timeOut)
                         );
         }
 

@@ -41,6 +41,27 @@ public class QueryJobTests
     }
 
     [Fact]
+    public async Task GetSQLReader_ReadsOnItsOwnConnection()
+    {
+        string conn = StandIn.WithItems("ownreader");
+        var names = new List<string>();
+        using (var reader = SQLData.GetSQLReader(conn, "SELECT Name FROM dbo.[Items] ORDER BY Id"))
+            while (reader.Read())
+                names.Add(reader.GetString(0));
+        using (var reader = await SQLData.GetSQLReaderAsync(conn, "SELECT Name FROM dbo.[Items] ORDER BY Id"))
+            while (await reader.ReadAsync())
+                names.Add(reader.GetString(0));
+        Assert.Equal(new[] { "a", "b", "a", "b" }, names);
+    }
+
+    [Fact]
+    public async Task rExecuteScalerAsync_Int_FiveArguments_ReadsAnInt()
+    {
+        string conn = StandIn.WithItems("asyncint");
+        Assert.Equal(2, await SQLData.rExecuteScalerAsync_Int(conn, "SELECT COUNT(*) FROM dbo.[Items]", 120, 3, 750));
+    }
+
+    [Fact]
     public void SQLExecute_InsertsRows()
     {
         string conn = StandIn.WithItems("execute");

@@ -9,7 +9,7 @@ public class RetryTests
     public async Task rSQLExecute_RetriesALockedTable()
     {
         string conn = StandIn.WithItems("retrylock");
-        Task released = StandIn.LockForASecond(conn, "dbo.[Items]");
+        Task released = StandIn.LockForAWhile(conn, "dbo.[Items]");
         SQLData.rSQLExecute(conn, "INSERT INTO dbo.[Items] VALUES (3, 'c')");
         await released;
         Assert.Equal(4, SQLData.ExecuteScaler_Int(conn, "SELECT COUNT(*) FROM dbo.[Items]"));
@@ -23,5 +23,14 @@ public class RetryTests
         var e = Assert.Throws<SqlException>(() => SQLData.rExecuteScaler_Int(conn, "SELECT COUNT(*) FROM Later"));
         Assert.Equal(208, e.Number);
         await created;
+    }
+
+    [Fact]
+    public async Task rExecuteScalerAsync_Int_RetriesALockedTable()
+    {
+        string conn = StandIn.WithItems("retryasync");
+        Task released = StandIn.LockForAWhile(conn, "dbo.[Items]");
+        Assert.Equal(4, await SQLData.rExecuteScalerAsync_Int(conn, "INSERT INTO dbo.[Items] VALUES (3, 'c'); SELECT COUNT(*) FROM dbo.[Items]"));
+        await released;
     }
 }

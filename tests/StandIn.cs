@@ -22,7 +22,7 @@ static class StandIn
     }
 
     /// <summary>Holds a write lock on the table from another connection for about one and a half seconds, longer than the stand-in waits for a lock.</summary>
-    public static Task LockForASecond(string conn, string table)
+    public static Task LockForAWhile(string conn, string table)
     {
         var locker = new SqlConnection(conn);
         locker.Open();
