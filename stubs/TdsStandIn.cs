@@ -21,7 +21,7 @@ public sealed class TdsStandIn : IDisposable
     static readonly Regex Tsql = new(@"(\bN)?('(?:[^']|'')*')|(?:\[dbo\]|\bdbo)\.|\[((?:[^\]]|\]\])*)\]", RegexOptions.IgnoreCase);
     static readonly Regex BulkMetadata = new(@"select @@trancount;.*SET FMTONLY ON\s*select \* from (.+?)\s*SET FMTONLY OFF", RegexOptions.IgnoreCase | RegexOptions.Singleline);
     static readonly Regex InsertBulk = new(@"^\s*insert bulk (.+?) \(", RegexOptions.IgnoreCase);
-    static readonly Regex CreateProcedure = new(@"^\s*CREATE\s+PROC(?:EDURE)?\s+(\S+).*?\s+AS\s+(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+    static readonly Regex CreateProcedure = new(@"^\s*CREATE\s+(?:OR\s+ALTER\s+)?PROC(?:EDURE)?\s+(\S+).*?\s+AS\s+(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
     readonly TcpListener listener;
     readonly string user, password, dataDir;
@@ -195,7 +195,7 @@ public sealed class TdsStandIn : IDisposable
                 [("$table", table.Trim('"'))], w, false);
         }
         else if (CreateProcedure.Match(sql) is { Success: true } procedure)
-            Run(db, "CREATE TABLE IF NOT EXISTS __procedures (name TEXT PRIMARY KEY, body TEXT); INSERT INTO __procedures VALUES ($name, $body)",
+            Run(db, "CREATE TABLE IF NOT EXISTS __procedures (name TEXT PRIMARY KEY, body TEXT); INSERT OR REPLACE INTO __procedures VALUES ($name, $body)",
                 [("$name", ProcedureName(procedure.Groups[1].Value)), ("$body", procedure.Groups[2].Value)], w, false);
         else
             Run(db, Translate(sql), [], w, false);
