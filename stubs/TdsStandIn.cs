@@ -97,7 +97,10 @@ public sealed class TdsStandIn : IDisposable
                     break;
             }
         }
-        catch (Exception e) when (e is IOException or EndOfStreamException or SocketException) { }
+        catch (Exception e)
+        {
+            Log?.Invoke("connection closed: " + e.Message);
+        }
         finally
         {
             db?.Dispose();
