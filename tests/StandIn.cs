@@ -21,7 +21,10 @@ static class StandIn
         return conn;
     }
 
-    /// <summary>Holds a write lock on the table from another connection for about one and a half seconds, longer than the stand-in waits for a lock.</summary>
+    /// <summary>
+    /// Holds a write lock on the table from another connection for about one and a half seconds,
+    /// longer than the stand-in waits for a lock.
+    /// </summary>
     public static Task LockForAWhile(string conn, string table)
     {
         var locker = new SqlConnection(conn);
