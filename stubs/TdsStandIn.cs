@@ -241,7 +241,7 @@ public sealed class TdsStandIn : IDisposable
             columns[i] = ReadType(r);
             names[i] = ReadBVarChar(r);
         }
-        string columnList = string.Join(", ", names.Select(n => "\"" + n.Replace("\"", "\"\"") + "\""));
+        string columnList = string.Join(", ", names.Select(Quote));
         var sql = new StringBuilder();
         var values = new List<(string, object?)>();
         while (r.ReadByte() == 0xD1)
@@ -397,7 +397,9 @@ public sealed class TdsStandIn : IDisposable
     static string ProcedureName(string name) => Translate(name).Trim('"').ToLowerInvariant();
 
     static string Translate(string sql) => Tsql.Replace(sql, m => m.Groups[2].Success ? m.Groups[2].Value
-        : m.Groups[3].Success ? "\"" + m.Groups[3].Value.Replace("]]", "]").Replace("\"", "\"\"") + "\"" : "");
+        : m.Groups[3].Success ? Quote(m.Groups[3].Value.Replace("]]", "]")) : "");
+
+    static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
     static void Error(BinaryWriter w, int number, byte severity, string message) => Token(w, 0xAA, b =>
     {
