@@ -1,4 +1,5 @@
 namespace TelteFen.Tools;
+using System.Data.Common;
 using System.Text;
 /// <summary>
 /// SQL Server Helper Class.
@@ -100,7 +101,8 @@ public class SQLServerConn
 		// login is used.
 		if (DatabaseName != default)
 		{
-			sb.Append($"Database = {DatabaseName};");
+			DbConnectionStringBuilder.AppendKeyValuePair(sb, "Database", DatabaseName);
+			sb.Append(';');
 		}
 
 		// Any value other than Windows, including AuthType.None, falls through to SQL Server
@@ -111,10 +113,11 @@ public class SQLServerConn
 		}
 		else
 		{
-			// Values are inserted as they stand, so a name or password holding ';' or '=' would
-			// change the meaning of the string.
-			sb.Append($"User ID = {UserName};");
-			sb.Append($"Password = {Password};");
+			// Values are quoted where needed, so a name or password holding ';' or '=' stays one
+			// value.
+			DbConnectionStringBuilder.AppendKeyValuePair(sb, "User ID", UserName);
+			DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", Password);
+			sb.Append(';');
 			sb.Append($"Trusted_Connection = False;");
 		}
 
