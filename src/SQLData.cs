@@ -983,7 +983,7 @@ namespace TelteFen.Tools
         }
 
         /// <summary>
-        /// Each retry starts again from the first row.
+        /// Each retry starts again from the first row, after the failed attempt was rolled back.
         /// </summary>
         internal async static Task rInsertDataTableAsync(DataTable dt, string tableName, string connString)
         {
@@ -1017,10 +1017,12 @@ namespace TelteFen.Tools
             {
                 await conn.OpenAsync();
 
-                // There is no enclosing transaction, so each row is committed on its own.
+                // All rows are committed together, so a failed attempt leaves none behind for the
+                // retry to insert again.
+                using var tx = conn.BeginTransaction();
                 foreach (DataRow row in dt.Rows)
                 {
-                    using var cmd = new SqlCommand(sql, conn);
+                    using var cmd = new SqlCommand(sql, conn, tx);
 
                     // A DataRow holds DBNull for empty cells, so the ?? only covers a null
                     // reference.
@@ -1029,6 +1031,7 @@ namespace TelteFen.Tools
 
                     await cmd.ExecuteNonQueryAsync();
                 }
+                await tx.CommitAsync();
             }
             finally
             {

@@ -81,7 +81,7 @@ public sealed class TdsStandIn : IDisposable
                 var (type, message) = Read(stream);
                 var w = new BinaryWriter(new MemoryStream());
                 var r = new BinaryReader(new MemoryStream(message));
-                if (type is 0x01 or 0x03)
+                if (type is 0x01 or 0x03 or 0x0E)
                     r.ReadBytes(r.ReadInt32() - 4);  // ALL_HEADERS
                 switch (type)
                 {
@@ -90,6 +90,7 @@ public sealed class TdsStandIn : IDisposable
                     case 0x01: Batch(db!, Encoding.Unicode.GetString(r.ReadBytes(message.Length)), w, ref bulkTable); break;
                     case 0x03: Rpc(db!, r, w); break;
                     case 0x07: BulkLoad(db!, bulkTable!, r, w); break;
+                    case 0x0E: Transaction(db!, r.ReadUInt16(), w); break;
                     case 0x06: Done(w, 0xFD, 0x20, 0, 0); break;  // attention
                 }
                 Send(stream, ((MemoryStream)w.BaseStream).ToArray());
@@ -227,6 +228,36 @@ public sealed class TdsStandIn : IDisposable
             Error(w, 2812, 16, $"Could not find stored procedure '{name}'.");
             Done(w, 0xFE, 2, 0, 0);
         }
+    }
+
+    /// <summary>
+    /// A transaction manager request: begin (5), commit (7) or roll back (8) the SQLite
+    /// transaction, and tell the client with an ENVCHANGE that carries the transaction's id.
+    /// </summary>
+    void Transaction(SqliteConnection db, int request, BinaryWriter w)
+    {
+        Log?.Invoke("transaction: " + request);
+        void Execute(string sql)
+        {
+            using var command = db.CreateCommand();
+            command.CommandText = sql;
+            command.ExecuteNonQuery();
+        }
+        int status = 0;
+        try
+        {
+            Execute(request == 5 ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK");
+        }
+        catch (SqliteException e) when (request == 7)
+        {
+            // A commit that can't have its lock ends as a deadlock victim's would: rolled back.
+            Error(w, Number(e), 16, e.Message);
+            Execute("ROLLBACK");
+            (request, status) = (8, 2);
+        }
+        byte[] none = [0], id = [8, 1, 0, 0, 0, 0, 0, 0, 0];
+        Token(w, 0xE3, b => { b.Write((byte)(request == 5 ? 8 : request == 7 ? 9 : 10)); b.Write(request == 5 ? id : none); b.Write(request == 5 ? none : id); });
+        Done(w, 0xFD, status, 0, 0);
     }
 
     void BulkLoad(SqliteConnection db, string table, BinaryReader r, BinaryWriter w)

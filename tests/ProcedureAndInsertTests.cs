@@ -48,4 +48,28 @@ public class ProcedureAndInsertTests
         Assert.Equal(new object[] { 1, "Ann", 5_000_000_000L, 1.5, 1, "2026-12-13 10:30:00.000", 2, DBNull.Value, 7L, 0.25, 0, "1999-01-02 00:00:00.000" },
             back.Rows.Cast<DataRow>().SelectMany(r => r.ItemArray));
     }
+
+    [Fact]
+    public async Task rInsertDataTableAsync_ALockMidwayDoesNotWriteRowsTwice()
+    {
+        string conn = StandIn.ConnString("insertretry");
+        SQLData.SQLExecute(conn, "CREATE TABLE Ledger (Id INT)");
+        var dt = new DataTable();
+        dt.Columns.Add("Id", typeof(int));
+        for (int id = 1; id <= 3; id++)
+            dt.Rows.Add(id);
+        // Another connection starts reading the table as the second row is sent.
+        Task? released = null;
+        StandIn.OnRequest(line => released ??= line.Contains("Ledger") && line.EndsWith("(@p0, 2)") ? StandIn.LockForAWhile(conn, "Ledger", read: true) : null);
+        try
+        {
+            await SQLData.rInsertDataTableAsync(dt, "Ledger", conn);
+        }
+        finally
+        {
+            StandIn.OnRequest(null);
+        }
+        await released!;
+        Assert.Equal("1,2,3", SQLData.ExecuteScaler_String(conn, "SELECT group_concat(Id) FROM (SELECT Id FROM Ledger ORDER BY Id)"));
+    }
 }

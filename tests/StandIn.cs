@@ -21,15 +21,19 @@ static class StandIn
         return conn;
     }
 
+    /// <summary>Hands each request's log line to onRequest, before the stand-in runs it.</summary>
+    public static void OnRequest(Action<string>? onRequest) => Server.Log = onRequest;
+
     /// <summary>
-    /// Holds a write lock on the table from another connection for about one and a half seconds,
-    /// longer than the stand-in waits for a lock.
+    /// Holds a write lock (or a read lock, which stops others committing) on the table from
+    /// another connection for about one and a half seconds, longer than the stand-in waits for a
+    /// lock.
     /// </summary>
-    public static Task LockForAWhile(string conn, string table)
+    public static Task LockForAWhile(string conn, string table, bool read = false)
     {
         var locker = new SqlConnection(conn);
         locker.Open();
-        SQLData.SQLExecute(locker, $"BEGIN TRANSACTION; INSERT INTO {table} VALUES (0, 'lock')");
+        SQLData.SQLExecute(locker, "BEGIN TRANSACTION; " + (read ? $"SELECT COUNT(*) FROM {table}" : $"INSERT INTO {table} VALUES (0, 'lock')"));
         return Task.Delay(1500).ContinueWith(_ =>
         {
             SQLData.SQLExecute(locker, "COMMIT");
