@@ -1,3 +1,4 @@
+using System.Data;
 using Microsoft.Data.SqlClient;
 using Xunit;
 
@@ -31,6 +32,18 @@ public class RetryTests
         string conn = StandIn.WithItems("retryasync");
         Task released = StandIn.LockForAWhile(conn, "dbo.[Items]");
         Assert.Equal(4, await SQLData.rExecuteScalerAsync_Int(conn, "INSERT INTO dbo.[Items] VALUES (3, 'c'); SELECT COUNT(*) FROM dbo.[Items]"));
+        await released;
+    }
+
+    [Fact]
+    public async Task AsyncStringAndDataTable_RetryALockedTable()
+    {
+        string conn = StandIn.WithItems("retryasyncread");
+        Task released = StandIn.LockForAWhile(conn, "dbo.[Items]");
+        Task<string> name = SQLData.rExecuteScalerAsync_String(conn, "INSERT INTO dbo.[Items] VALUES (3, 'c'); SELECT Name FROM dbo.[Items] WHERE Id = 3");
+        Task<DataTable> table = SQLData.rGetDataTableAsync(conn, "INSERT INTO dbo.[Items] VALUES (4, 'd'); SELECT Name FROM dbo.[Items] WHERE Id = 4");
+        Assert.Equal("c", await name);
+        Assert.Equal("d", (await table).Rows.Cast<DataRow>().Single()["Name"]);
         await released;
     }
 }
