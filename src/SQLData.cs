@@ -438,7 +438,7 @@ namespace TelteFen.Tools
         }
 
         /// <summary>
-        /// The same DataTable instance is filled by every attempt.
+        /// Each attempt fills a new DataTable, so a failed attempt leaves no partial rows behind.
         /// </summary>
         internal async static Task<DataTable> rGetDataTableAsync(string connString, string Query, int commandTimeout = 120)
         {
@@ -446,6 +446,7 @@ namespace TelteFen.Tools
 
             await rPipeline.ExecuteAsync(async cancellationToken =>
             {
+                dt = new DataTable();
                 using (SqlConnection SQLConn = new SqlConnection(connString))
                 {
                     await SQLConn.OpenAsync();
