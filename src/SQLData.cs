@@ -161,17 +161,17 @@ namespace TelteFen.Tools
 
         internal async static Task<int?> rExecuteScalerAsync_Int(SqlConnection SQLConn, StringBuilder Query, int commandTimeout = 120)
         {
-            return await rExecuteScalerAsync_Int(SQLConn, Query.ToString());
+            return await rExecuteScalerAsync_Int(SQLConn, Query.ToString(), commandTimeout);
         }
 
         /// <summary>
         /// Unlike the sync version, a NULL from ExecuteScalar becomes a null int? instead of
         /// throwing. DBNull still fails the cast.
         /// </summary>
-        internal async static Task<int?> rExecuteScalerAsync_Int(SqlConnection SQLConn, string Query)
+        internal async static Task<int?> rExecuteScalerAsync_Int(SqlConnection SQLConn, string Query, int commandTimeout = 0)
         {
             DbCommand dbCommand = new SqlCommand(Query, SQLConn);
-            dbCommand.CommandTimeout = 0;
+            dbCommand.CommandTimeout = commandTimeout;
             dbCommand.CommandType = CommandType.Text;
 
             return (int?)await dbCommand.ExecuteScalarAsync();
@@ -356,10 +356,11 @@ namespace TelteFen.Tools
         internal static DataTable GetDataTable(SqlConnection SQLConn, string Query, int commandTimeout = 120)
         {
             DataTable dt = new DataTable();
-            SqlDataReader dReader = GetSQLReader(SQLConn, Query, commandTimeout);
-
-            // Load consumes the reader to the end.
-            dt.Load(dReader);
+            using (SqlDataReader dReader = GetSQLReader(SQLConn, Query, commandTimeout))
+            {
+                // Load consumes the reader to the end; the reader is closed even if it fails.
+                dt.Load(dReader);
+            }
             return dt;
         }
 
