@@ -3,13 +3,11 @@ using Microsoft.Win32.SafeHandles;
 using Polly;
 using Polly.Retry;
 using System;
-using System.Buffers;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
-using System.Net.Security;
 using System.Runtime.Versioning;
 using System.Security.Principal;
 using System.Text;
@@ -26,7 +24,7 @@ namespace TelteFen.Tools
         /// <summary>
         /// Built once and shared by every "r" method. Its settings apply to all of them.
         /// </summary>
-        private static Polly.ResiliencePipeline rPipeline;
+        private static ResiliencePipeline rPipeline;
         /// <summary>
         /// Only SqlException numbers in this list are retried. Any other exception, and any other
         /// SQL error number, goes straight to the caller.
