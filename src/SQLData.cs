@@ -674,12 +674,12 @@ namespace TelteFen.Tools
         }
 
         /// <summary>
-        /// Query is already a string. Each attempt opens a new connection.
+        /// Each attempt opens a new connection.
         /// </summary>
         internal static void rSQLExecute(string connString, string Query, int commandTimeout = 120)
         {
             rPipeline.Execute(
-                    () => SQLExecute(connString, Query.ToString(), commandTimeout)
+                    () => SQLExecute(connString, Query, commandTimeout)
                 );
         }
 
@@ -899,10 +899,10 @@ namespace TelteFen.Tools
                         for (int col = 0; col <= dt.Columns.Count - 1; col++)
                         {
                             DataColumn dc = dt.Columns[col];
-                            bulkCopy.ColumnMappings.Add(dc.ColumnName.ToString(), dc.ColumnName.ToString());
+                            bulkCopy.ColumnMappings.Add(dc.ColumnName, dc.ColumnName);
 
                             //For debug purpose
-                            ColumnList.Add(dc.ColumnName.ToString());
+                            ColumnList.Add(dc.ColumnName);
                         }
                     }
                     else
@@ -1035,7 +1035,7 @@ namespace TelteFen.Tools
             }
             finally
             {
-                conn?.Dispose();
+                conn.Dispose();
             }
         }
 
@@ -1077,10 +1077,10 @@ namespace TelteFen.Tools
                             for (int col = 0; col <= dt.Columns.Count - 1; col++)
                             {
                                 DataColumn dc = dt.Columns[col];
-                                bulkCopy.ColumnMappings.Add(dc.ColumnName.ToString(), dc.ColumnName.ToString());
+                                bulkCopy.ColumnMappings.Add(dc.ColumnName, dc.ColumnName);
 
                                 //For debug purpose
-                                ColumnList.Add(dc.ColumnName.ToString());
+                                ColumnList.Add(dc.ColumnName);
 
                             }
                         }
