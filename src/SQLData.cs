@@ -85,8 +85,6 @@ namespace TelteFen.Tools
         /// </summary>
         internal static int ExecuteScaler_Int(string connString, string Query, int commandTimeout = 120)
         {
-            int iReturnVal = 0;
-
             using (SqlConnection SQLConn = new SqlConnection(connString))
             {
                 SQLConn.Open();
@@ -97,10 +95,8 @@ namespace TelteFen.Tools
 
                 // The same int-only rule applies: no rows or a NULL value throws here instead of
                 // returning 0.
-                iReturnVal = (int)dbCommand.ExecuteScalar();
+                return (int)dbCommand.ExecuteScalar();
             }
-
-            return iReturnVal;
         }
 
         /// <summary>
@@ -242,8 +238,6 @@ namespace TelteFen.Tools
         /// </summary>
         internal static string ExecuteScaler_String(string connString, string Query, int commandTimeout = 120)
         {
-            string sReturnVal = "";
-
             using (SqlConnection SQLConn = new SqlConnection(connString))
             {
                 SQLConn.Open();
@@ -253,10 +247,8 @@ namespace TelteFen.Tools
 
                 // ToString is called on the raw value, so numbers and dates are formatted with the
                 // current culture.
-                sReturnVal = dbCommand.ExecuteScalar().ToString();
+                return dbCommand.ExecuteScalar().ToString();
             }
-
-            return sReturnVal;
         }
 
         internal static string ExecuteScaler_String(string connString, StringBuilder Query, int commandTimeout = 120)
@@ -372,16 +364,11 @@ namespace TelteFen.Tools
         /// </summary>
         internal static DataTable GetDataTable(string connString, string Query, int commandTimeout = 120)
         {
-            DataTable dt = new DataTable();
-
             using (SqlConnection SQLConn = new SqlConnection(connString))
             {
                 SQLConn.Open();
-                // Replaces the empty table created above with the loaded one.
-                dt = GetDataTable(SQLConn, Query, commandTimeout);
+                return GetDataTable(SQLConn, Query, commandTimeout);
             }
-
-            return dt;
         }
 
         [SupportedOSPlatform("windows")]
@@ -535,19 +522,13 @@ namespace TelteFen.Tools
         /// </summary>
         internal static SqlDataReader GetSQLReader(string connString, string Query, int commandTimeout = 120)
         {
-            
-            SqlDataReader sqldr;
             SqlConnection SQLConn = new SqlConnection(connString);
+            SQLConn.Open();
+            return new SqlCommand(Query, SQLConn)
             {
-                SQLConn.Open();
-                sqldr = new SqlCommand(Query, SQLConn)
-                {
-                    CommandType = CommandType.Text,
-                    CommandTimeout = commandTimeout
-                }.ExecuteReader(CommandBehavior.CloseConnection);
-            }
-            return sqldr;
-             
+                CommandType = CommandType.Text,
+                CommandTimeout = commandTimeout
+            }.ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         [SupportedOSPlatform("windows")]
@@ -565,14 +546,12 @@ namespace TelteFen.Tools
         internal async static Task<SqlDataReader> GetSQLReaderAsync(string connString, string Query, int commandTimeout = 120)
         {
             SqlConnection SQLConn = new SqlConnection(connString);
+            await SQLConn.OpenAsync();
+            return await new SqlCommand(Query, SQLConn)
             {
-                await SQLConn.OpenAsync();
-                return await new SqlCommand(Query, SQLConn)
-                {
-                    CommandType = CommandType.Text,
-                    CommandTimeout = commandTimeout
-                }.ExecuteReaderAsync(CommandBehavior.CloseConnection);
-            }
+                CommandType = CommandType.Text,
+                CommandTimeout = commandTimeout
+            }.ExecuteReaderAsync(CommandBehavior.CloseConnection);
         }
         [SupportedOSPlatform("windows")]
         internal async static Task<SqlDataReader> GetSQLReaderAsync(string connString, string Query, SafeAccessTokenHandle sfToken, int commandTimeout = 120)
