@@ -258,7 +258,7 @@ namespace TelteFen.Tools
 
         internal static string rExecuteScaler_String(string connString, StringBuilder Query, int commandTimeout = 120, int retries = 3, int delay_ms = 750)
         {
-            return rExecuteScaler_String(connString, Query.ToString(), commandTimeout, 3, 750);
+            return rExecuteScaler_String(connString, Query.ToString(), commandTimeout, retries, delay_ms);
         }
         internal static string rExecuteScaler_String(string connString, string Query, int commandTimeout = 120, int retries = 3, int delay_ms = 750)
         {
@@ -308,7 +308,7 @@ namespace TelteFen.Tools
 
         internal async static Task<string> rExecuteScalerAsync_String(string connString, StringBuilder Query, int commandTimeout = 120, int retries = 3, int delay_ms = 750)
         {
-            return await rExecuteScalerAsync_String(connString, Query.ToString(), commandTimeout, 3, 750);
+            return await rExecuteScalerAsync_String(connString, Query.ToString(), commandTimeout, retries, delay_ms);
         }
 
         internal async static Task<string> rExecuteScalerAsync_String(string connString, string Query, int commandTimeout = 120, int retries = 3, int delay_ms = 750)
@@ -590,18 +590,18 @@ namespace TelteFen.Tools
                 );
         }
 
-        internal static SqlDataReader rGetSQLReader(string connString, StringBuilder Query, int commandTimeut = 0)
+        internal static SqlDataReader rGetSQLReader(string connString, StringBuilder Query, int commandTimeout = 0)
         {
-            return rGetSQLReader(connString, Query.ToString(), commandTimeut);
+            return rGetSQLReader(connString, Query.ToString(), commandTimeout);
         }
         /// <summary>
-        /// commandTimeut defaults to 0 here, which means no time limit, unlike the 120-second
+        /// commandTimeout defaults to 0 here, which means no time limit, unlike the 120-second
         /// default elsewhere.
         /// </summary>
-        internal static SqlDataReader rGetSQLReader(string connString, string Query, int commandTimeut = 0)
+        internal static SqlDataReader rGetSQLReader(string connString, string Query, int commandTimeout = 0)
         {
             return rPipeline.Execute(
-                    () => GetSQLReader(connString, Query, commandTimeut)
+                    () => GetSQLReader(connString, Query, commandTimeout)
                 );
         }
         
