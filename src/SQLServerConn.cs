@@ -109,7 +109,7 @@ public class SQLServerConn
 		// sign-in with UserName and Password.
 		if (AuthenticationType == AuthType.Windows)
 		{
-			sb.Append($"Trusted_Connection = True;");
+			sb.Append("Trusted_Connection = True;");
 		}
 		else
 		{
@@ -118,7 +118,7 @@ public class SQLServerConn
 			DbConnectionStringBuilder.AppendKeyValuePair(sb, "User ID", UserName);
 			DbConnectionStringBuilder.AppendKeyValuePair(sb, "Password", Password);
 			sb.Append(';');
-			sb.Append($"Trusted_Connection = False;");
+			sb.Append("Trusted_Connection = False;");
 		}
 
 		// Value is in seconds; with the default of 30 this yields "Connect Timeout=30;".
